@@ -129,6 +129,10 @@ internal static class GameAccess
 
 	internal static FieldInfo ShipLeavingEarlyIcon;
 
+	internal static FieldInfo ChatTextField;
+
+	internal static MethodInfo SubmitChat;
+
 	/// <summary>
 	/// Returns false only when a required type or core member is missing; optional members stay
 	/// null, log a warning here, and turn off just their feature.
@@ -343,6 +347,8 @@ internal static class GameAccess
 		// Always two entries, either of which is null if its field is missing.
 		DaysLeftTexts = [type.GetField("profitQuotaDaysLeftText", Any), type.GetField("profitQuotaDaysLeftText2", Any)];
 		ShipLeavingEarlyIcon = type.GetField("shipLeavingEarlyIcon", Any);
+		ChatTextField = type.GetField("chatTextField", Any);
+		SubmitChat = AccessTools.Method(type, "SubmitChat_performed");
 	}
 
 	/// <summary>
