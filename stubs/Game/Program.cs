@@ -13,7 +13,7 @@ public class GameSession
     public static readonly SelectableLevel TimedMoon = new SelectableLevel { PlanetName = "Cinder" };
     public static readonly SelectableLevel Company = new SelectableLevel { PlanetName = "Company", planetHasTime = false };
 
-    public List<BaseUnityPlugin> Plugins;
+    public readonly List<BaseUnityPlugin> Plugins;
     public readonly NetworkManager Network;
     public readonly StartOfRound Round;
     public readonly TimeOfDay Clock;

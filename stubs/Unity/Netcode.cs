@@ -96,16 +96,24 @@ namespace Unity.Netcode
             handlers[name] = callback;
         }
 
-        // Reaches every joined player; the host does not get its own message.
+        // Reaches every joined player; the host does not get its own message. A player who has
+        // quit is dropped.
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             byte[] payload = messageStream.ToArray();
-            foreach (BinaryWriter player in Players)
+            foreach (BinaryWriter player in Players.ToArray())
             {
-                player.Write(messageName);
-                player.Write(payload.Length);
-                player.Write(payload);
-                player.Flush();
+                try
+                {
+                    player.Write(messageName);
+                    player.Write(payload.Length);
+                    player.Write(payload);
+                    player.Flush();
+                }
+                catch (IOException)
+                {
+                    Players.Remove(player);
+                }
             }
         }
 
