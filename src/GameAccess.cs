@@ -139,48 +139,48 @@ internal static class GameAccess
 	/// </summary>
 	internal static bool Resolve()
 	{
-		Type type = AccessTools.TypeByName("TimeOfDay");
-		Type type2 = AccessTools.TypeByName("StartOfRound");
-		Type type3 = AccessTools.TypeByName("SelectableLevel");
-		if (type == null || type2 == null || type3 == null)
+		Type timeOfDayType = AccessTools.TypeByName("TimeOfDay");
+		Type startOfRoundType = AccessTools.TypeByName("StartOfRound");
+		Type selectableLevelType = AccessTools.TypeByName("SelectableLevel");
+		if (timeOfDayType == null || startOfRoundType == null || selectableLevelType == null)
 		{
 			return false;
 		}
-		TimeOfDayUpdate = AccessTools.Method(type, "Update");
-		TimeOfDayInstance = type.GetProperty("Instance", Any);
-		CurrentDayTime = Field(type, "currentDayTime", typeof(float));
-		TotalTime = Field(type, "totalTime", typeof(float));
-		GlobalTime = Field(type, "globalTime", typeof(float));
+		TimeOfDayUpdate = AccessTools.Method(timeOfDayType, "Update");
+		TimeOfDayInstance = timeOfDayType.GetProperty("Instance", Any);
+		CurrentDayTime = Field(timeOfDayType, "currentDayTime", typeof(float));
+		TotalTime = Field(timeOfDayType, "totalTime", typeof(float));
+		GlobalTime = Field(timeOfDayType, "globalTime", typeof(float));
 		// Picks the overload that takes exactly one SelectableLevel, so another overload of the
 		// same name is never bound.
-		CalculatePlanetTime = type.GetMethod("CalculatePlanetTime", Any, null, [type3], null);
-		IsServer = type.GetProperty("IsServer", BindingFlags.Instance | BindingFlags.Public);
-		NormalizedTime = Field(type, "normalizedTimeOfDay", typeof(float));
-		Hour = Field(type, "hour", typeof(int));
-		NumberOfHours = Field(type, "numberOfHours", typeof(int));
-		LengthOfHours = Field(type, "lengthOfHours", typeof(float));
-		NextTimeSync = Field(type, "nextTimeSync", typeof(float));
-		ShipLeaveAutomaticallyTime = Field(type, "shipLeaveAutomaticallyTime", typeof(float));
-		SetShipLeaveEarlyClientRpc = type.GetMethod("SetShipLeaveEarlyClientRpc", Any);
-		ShipLeavingAlertCalled = Field(type, "shipLeavingAlertCalled", typeof(bool));
-		TimeOfDayEvents = AccessTools.Method(type, "TimeOfDayEvents");
+		CalculatePlanetTime = timeOfDayType.GetMethod("CalculatePlanetTime", Any, null, [selectableLevelType], null);
+		IsServer = timeOfDayType.GetProperty("IsServer", BindingFlags.Instance | BindingFlags.Public);
+		NormalizedTime = Field(timeOfDayType, "normalizedTimeOfDay", typeof(float));
+		Hour = Field(timeOfDayType, "hour", typeof(int));
+		NumberOfHours = Field(timeOfDayType, "numberOfHours", typeof(int));
+		LengthOfHours = Field(timeOfDayType, "lengthOfHours", typeof(float));
+		NextTimeSync = Field(timeOfDayType, "nextTimeSync", typeof(float));
+		ShipLeaveAutomaticallyTime = Field(timeOfDayType, "shipLeaveAutomaticallyTime", typeof(float));
+		SetShipLeaveEarlyClientRpc = timeOfDayType.GetMethod("SetShipLeaveEarlyClientRpc", Any);
+		ShipLeavingAlertCalled = Field(timeOfDayType, "shipLeavingAlertCalled", typeof(bool));
+		TimeOfDayEvents = AccessTools.Method(timeOfDayType, "TimeOfDayEvents");
 		// No type check here; LeaveVote compares this field's value by reference with the array
 		// passed to ReadDialogue.
-		ShipLeavingEarlyDialogue = type.GetField("shipLeavingEarlyDialogue", Any);
-		TimeUntilDeadline = Field(type, "timeUntilDeadline", typeof(float));
-		GlobalTimeAtEndOfDay = Field(type, "globalTimeAtEndOfDay", typeof(float));
-		UpdateProfitQuotaCurrentTime = AccessTools.Method(type, "UpdateProfitQuotaCurrentTime");
-		PassTimeToNextDay = AccessTools.Method(type2, "PassTimeToNextDay");
-		DeadlineMonitorText = type2.GetField("deadlineMonitorText", Any);
-		SunAnimator = Field(type, "sunAnimator", typeof(Animator));
-		SunDirect = Field(type, "sunDirect", typeof(Light));
-		SunIndirect = Field(type, "sunIndirect", typeof(Light));
-		PlanetHasTime = Field(type3, "planetHasTime", typeof(bool));
-		StartOfRoundInstance = type2.GetProperty("Instance", Any);
-		ShipHasLanded = Field(type2, "shipHasLanded", typeof(bool));
-		ShipIsLeaving = Field(type2, "shipIsLeaving", typeof(bool));
-		CurrentLevel = type2.GetField("currentLevel", Any);
-		InShipPhase = Field(type2, "inShipPhase", typeof(bool));
+		ShipLeavingEarlyDialogue = timeOfDayType.GetField("shipLeavingEarlyDialogue", Any);
+		TimeUntilDeadline = Field(timeOfDayType, "timeUntilDeadline", typeof(float));
+		GlobalTimeAtEndOfDay = Field(timeOfDayType, "globalTimeAtEndOfDay", typeof(float));
+		UpdateProfitQuotaCurrentTime = AccessTools.Method(timeOfDayType, "UpdateProfitQuotaCurrentTime");
+		PassTimeToNextDay = AccessTools.Method(startOfRoundType, "PassTimeToNextDay");
+		DeadlineMonitorText = startOfRoundType.GetField("deadlineMonitorText", Any);
+		SunAnimator = Field(timeOfDayType, "sunAnimator", typeof(Animator));
+		SunDirect = Field(timeOfDayType, "sunDirect", typeof(Light));
+		SunIndirect = Field(timeOfDayType, "sunIndirect", typeof(Light));
+		PlanetHasTime = Field(selectableLevelType, "planetHasTime", typeof(bool));
+		StartOfRoundInstance = startOfRoundType.GetProperty("Instance", Any);
+		ShipHasLanded = Field(startOfRoundType, "shipHasLanded", typeof(bool));
+		ShipIsLeaving = Field(startOfRoundType, "shipIsLeaving", typeof(bool));
+		CurrentLevel = startOfRoundType.GetField("currentLevel", Any);
+		InShipPhase = Field(startOfRoundType, "inShipPhase", typeof(bool));
 		// These run before the required check and warnings below, so the round manager and HUD
 		// members are already set when the warnings test them.
 		ResolveRoundManager();
@@ -259,63 +259,62 @@ internal static class GameAccess
 
 	private static void ResolveRoundManager()
 	{
-		Type type = AccessTools.TypeByName("RoundManager");
-		Type type2 = AccessTools.TypeByName("EnemyAI");
-		Type type3 = AccessTools.TypeByName("EnemyVent");
-		if (type == null)
+		Type roundManagerType = AccessTools.TypeByName("RoundManager");
+		Type enemyAIType = AccessTools.TypeByName("EnemyAI");
+		Type enemyVentType = AccessTools.TypeByName("EnemyVent");
+		if (roundManagerType == null)
 		{
 			return;
 		}
-		RoundManagerInstance = type.GetProperty("Instance", Any);
-		CurrentHour = Field(type, "currentHour", typeof(int));
-		HoursBetweenSpawnWaves = Field(type, "hourTimeBetweenEnemySpawnBatches", typeof(int));
-		EnemySpawnTimes = Field(type, "enemySpawnTimes", typeof(List<int>));
-		CurrentEnemySpawnIndex = Field(type, "currentEnemySpawnIndex", typeof(int));
+		RoundManagerInstance = roundManagerType.GetProperty("Instance", Any);
+		CurrentHour = Field(roundManagerType, "currentHour", typeof(int));
+		HoursBetweenSpawnWaves = Field(roundManagerType, "hourTimeBetweenEnemySpawnBatches", typeof(int));
+		EnemySpawnTimes = Field(roundManagerType, "enemySpawnTimes", typeof(List<int>));
+		CurrentEnemySpawnIndex = Field(roundManagerType, "currentEnemySpawnIndex", typeof(int));
 		// The field must be typed as an array of the vent type; without that type it stays null,
 		// and so does CanShiftSpawnSchedule.
-		AllEnemyVents = ((type3 == null) ? null : Field(type, "allEnemyVents", type3.MakeArrayType()));
-		if (type3 != null)
+		AllEnemyVents = enemyVentType == null ? null : Field(roundManagerType, "allEnemyVents", enemyVentType.MakeArrayType());
+		if (enemyVentType != null)
 		{
-			VentSpawnTime = Field(type3, "spawnTime", typeof(float));
-			VentOccupied = Field(type3, "occupied", typeof(bool));
-			VentEnemyTypeIndex = Field(type3, "enemyTypeIndex", typeof(int));
+			VentSpawnTime = Field(enemyVentType, "spawnTime", typeof(float));
+			VentOccupied = Field(enemyVentType, "occupied", typeof(bool));
+			VentEnemyTypeIndex = Field(enemyVentType, "enemyTypeIndex", typeof(int));
 			// Only the overload taking two ints is accepted.
-			SyncVentSpawnTime = type3.GetMethod("SyncVentSpawnTimeClientRpc", Any, null, [typeof(int), typeof(int)], null);
+			SyncVentSpawnTime = enemyVentType.GetMethod("SyncVentSpawnTimeClientRpc", Any, null, [typeof(int), typeof(int)], null);
 		}
-		SpawnedEnemies = type.GetField("SpawnedEnemies", Any);
-		MethodInfo[] methods = type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+		SpawnedEnemies = roundManagerType.GetField("SpawnedEnemies", Any);
 		// The first one-parameter DespawnEnemyOnServer in reflection order wins; the break stops
 		// later overloads from replacing it.
-		foreach (MethodInfo methodInfo in methods)
+		foreach (MethodInfo method in roundManagerType.GetMethods(Any))
 		{
-			if (methodInfo.Name == "DespawnEnemyOnServer" && methodInfo.GetParameters().Length == 1)
+			if (method.Name == "DespawnEnemyOnServer" && method.GetParameters().Length == 1)
 			{
-				DespawnEnemyOnServer = methodInfo;
+				DespawnEnemyOnServer = method;
 				break;
 			}
 		}
-		if (type2 != null)
+		if (enemyAIType != null)
 		{
-			IsEnemyDead = Field(type2, "isEnemyDead", typeof(bool));
-			EnemyNetworkObject = type2.GetProperty("NetworkObject", BindingFlags.Instance | BindingFlags.Public);
+			IsEnemyDead = Field(enemyAIType, "isEnemyDead", typeof(bool));
+			EnemyNetworkObject = enemyAIType.GetProperty("NetworkObject", BindingFlags.Instance | BindingFlags.Public);
 		}
 		// 0f is a float, and AddReset requires the field's exact type, so a field with this name
 		// but an int type is not added to the resets.
-		string[] array = ["currentEnemyPower", "currentEnemyPowerNoDeaths", "currentOutsideEnemyPower", "currentOutsideEnemyPowerNoDeaths", "currentDaytimeEnemyPower", "currentDaytimeEnemyPowerNoDeaths", "currentWeedEnemyPower"];
-		foreach (string name in array)
+		string[] enemyPowerFields = ["currentEnemyPower", "currentEnemyPowerNoDeaths", "currentOutsideEnemyPower", "currentOutsideEnemyPowerNoDeaths", "currentDaytimeEnemyPower", "currentDaytimeEnemyPowerNoDeaths", "currentWeedEnemyPower"];
+		foreach (string name in enemyPowerFields)
 		{
-			AddReset(type, name, 0f);
+			AddReset(roundManagerType, name, 0f);
 		}
-		AddReset(type, "cannotSpawnMoreInsideEnemies", false);
-		AddReset(type, "currentInsideEnemyDiversityLevel", 0);
-		AddReset(type, "currentOutsideEnemyDiversityLevel", 0);
-		AddReset(type, "minEnemiesToSpawn", 0);
-		AddReset(type, "minOutsideEnemiesToSpawn", 0);
+		AddReset(roundManagerType, "cannotSpawnMoreInsideEnemies", false);
+		AddReset(roundManagerType, "currentInsideEnemyDiversityLevel", 0);
+		AddReset(roundManagerType, "currentOutsideEnemyDiversityLevel", 0);
+		AddReset(roundManagerType, "minEnemiesToSpawn", 0);
+		AddReset(roundManagerType, "minOutsideEnemiesToSpawn", 0);
 		// These flags are restored to true, while the fields above go back to 0 or false.
-		string[] array2 = ["firstTimeSpawningEnemies", "firstTimeSpawningOutsideEnemies", "firstTimeSpawningDaytimeEnemies", "firstTimeSpawningWeedEnemies"];
-		foreach (string name2 in array2)
+		string[] firstTimeFlags = ["firstTimeSpawningEnemies", "firstTimeSpawningOutsideEnemies", "firstTimeSpawningDaytimeEnemies", "firstTimeSpawningWeedEnemies"];
+		foreach (string name in firstTimeFlags)
 		{
-			AddReset(type, name2, true);
+			AddReset(roundManagerType, name, true);
 		}
 	}
 
@@ -328,14 +327,13 @@ internal static class GameAccess
 		}
 		HudInstance = type.GetProperty("Instance", Any);
 		ClockNumber = type.GetField("clockNumber", Any);
-		MethodInfo[] methods = type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-		foreach (MethodInfo methodInfo in methods)
+		foreach (MethodInfo method in type.GetMethods(Any))
 		{
 			// Any overload named DisplayTip is accepted and the first found is kept;
 			// NewDayPopup.Tip fills its arguments to fit whatever parameter list it has.
-			if (methodInfo.Name == "DisplayTip" && DisplayTip == null)
+			if (method.Name == "DisplayTip" && DisplayTip == null)
 			{
-				DisplayTip = methodInfo;
+				DisplayTip = method;
 			}
 		}
 		// SetClock and GetClockTimeFormatted are both matched on (float, float, bool).
@@ -357,8 +355,8 @@ internal static class GameAccess
 	/// </summary>
 	internal static string GetText(object owner, FieldInfo field)
 	{
-		object obj = ((owner != null && field != null) ? field.GetValue(owner) : null);
-		return obj?.GetType().GetProperty("text")?.GetValue(obj, null) as string;
+		object held = owner != null && field != null ? field.GetValue(owner) : null;
+		return held?.GetType().GetProperty("text")?.GetValue(held, null) as string;
 	}
 
 	/// <summary>
@@ -366,9 +364,8 @@ internal static class GameAccess
 	/// </summary>
 	internal static void SetText(object owner, FieldInfo field, string text)
 	{
-		object obj = ((owner != null && field != null) ? field.GetValue(owner) : null);
-		PropertyInfo property = obj?.GetType().GetProperty("text");
-		property?.SetValue(obj, text, null);
+		object held = owner != null && field != null ? field.GetValue(owner) : null;
+		held?.GetType().GetProperty("text")?.SetValue(held, text, null);
 	}
 
 	/// <summary>
@@ -391,10 +388,10 @@ internal static class GameAccess
 	/// </summary>
 	private static void AddReset(Type type, string name, object value)
 	{
-		FieldInfo fieldInfo = Field(type, name, value.GetType());
-		if (fieldInfo != null)
+		FieldInfo field = Field(type, name, value.GetType());
+		if (field != null)
 		{
-			SpawnBudgetResets.Add(new KeyValuePair<FieldInfo, object>(fieldInfo, value));
+			SpawnBudgetResets.Add(new KeyValuePair<FieldInfo, object>(field, value));
 		}
 	}
 }
