@@ -25,21 +25,21 @@ internal static class LeaveVote
 		{
 			return;
 		}
-		object? value = GameAccess.TimeOfDayInstance?.GetValue(null, null);
+		object? timeOfDay = GameAccess.TimeOfDayInstance?.GetValue(null, null);
 		// Only the game's own early-leave dialogue array, matched by reference, is changed; other
 		// dialogues read through ReadDialogue pass unchanged.
-		if (value == null || array != GameAccess.ShipLeavingEarlyDialogue.GetValue(value))
+		if (timeOfDay == null || array != GameAccess.ShipLeavingEarlyDialogue.GetValue(timeOfDay))
 		{
 			return;
 		}
-		object value2 = array.GetValue(0);
-		FieldInfo fieldInfo = value2?.GetType().GetField("bodyText");
-		string text = fieldInfo?.GetValue(value2) as string;
+		object dialogue = array.GetValue(0);
+		FieldInfo bodyText = dialogue?.GetType().GetField("bodyText");
+		string text = bodyText?.GetValue(dialogue) as string;
 		// The ordinal prefix test means text that was already replaced, or any other body, is left
 		// as it is.
-		if (text != null && text.StartsWith("WARNING! Please return by", StringComparison.Ordinal))
+		if (text != null && text.StartsWith(GameVoteMessage, StringComparison.Ordinal))
 		{
-			fieldInfo.SetValue(value2, "The dead crew voted to leave. Head back to the ship and pull the lever when you're ready.");
+			bodyText.SetValue(dialogue, Suggestion);
 		}
 	}
 
@@ -58,8 +58,8 @@ internal static class LeaveVote
 			// leave time and alert were already written.
 			try
 			{
-				object? value = GameAccess.HudInstance?.GetValue(null, null);
-				if (GameAccess.ShipLeavingEarlyIcon?.GetValue(value) is Behaviour behaviour)
+				object? hud = GameAccess.HudInstance?.GetValue(null, null);
+				if (GameAccess.ShipLeavingEarlyIcon?.GetValue(hud) is Behaviour behaviour)
 				{
 					behaviour.enabled = false;
 				}
