@@ -18,16 +18,16 @@ internal static class MonsterReset
 	{
 		try
 		{
-			object? value = GameAccess.RoundManagerInstance?.GetValue(null, null);
-			if (value != null)
+			object? manager = GameAccess.RoundManagerInstance?.GetValue(null, null);
+			if (manager != null)
 			{
-				ResetBudgets(value);
+				ResetBudgets(manager);
 				Plugin.Logger.LogInfo("New day of monster spawning (the monsters still alive stay).");
 			}
 		}
-		catch (Exception arg)
+		catch (Exception ex)
 		{
-			Plugin.Logger.LogError("Fresh monster budget failed: " + arg);
+			Plugin.Logger.LogError("Fresh monster budget failed: " + ex);
 		}
 	}
 
@@ -38,21 +38,21 @@ internal static class MonsterReset
 	{
 		try
 		{
-			object? value = GameAccess.RoundManagerInstance?.GetValue(null, null);
-			if (value != null)
+			object? manager = GameAccess.RoundManagerInstance?.GetValue(null, null);
+			if (manager != null)
 			{
 				// Despawning runs before the plan and hour are reset.
-				int num = DespawnLivingMonsters(value);
+				int despawned = DespawnLivingMonsters(manager);
 				SpawnPlan.Clear();
 				// Spawning counts from hour zero again.
-				GameAccess.CurrentHour?.SetValue(value, 0);
-				ResetBudgets(value);
-				Plugin.Logger.LogInfo($"Morning wipe: {num} monsters despawned, spawning starts over.");
+				GameAccess.CurrentHour?.SetValue(manager, 0);
+				ResetBudgets(manager);
+				Plugin.Logger.LogInfo($"Morning wipe: {despawned} monsters despawned, spawning starts over.");
 			}
 		}
-		catch (Exception arg)
+		catch (Exception ex)
 		{
-			Plugin.Logger.LogError("Morning wipe failed: " + arg);
+			Plugin.Logger.LogError("Morning wipe failed: " + ex);
 		}
 	}
 
@@ -60,9 +60,9 @@ internal static class MonsterReset
 	{
 		// Only fields that resolved with matching types are written; if none resolved, this does
 		// nothing.
-		foreach (KeyValuePair<FieldInfo, object> spawnBudgetReset in GameAccess.SpawnBudgetResets)
+		foreach (KeyValuePair<FieldInfo, object> reset in GameAccess.SpawnBudgetResets)
 		{
-			spawnBudgetReset.Key.SetValue(manager, spawnBudgetReset.Value);
+			reset.Key.SetValue(manager, reset.Value);
 		}
 	}
 
@@ -77,24 +77,23 @@ internal static class MonsterReset
 			return 0;
 		}
 		// The loop walks a snapshot because despawning may change the live list.
-		object[] array = new object[count];
-		list.CopyTo(array, 0);
-		int num = 0;
-		object[] array2 = array;
-		foreach (object? value in array2)
+		object[] snapshot = new object[count];
+		list.CopyTo(snapshot, 0);
+		int despawned = 0;
+		foreach (object? enemy in snapshot)
 		{
 			try
 			{
 				// When IsEnemyDead is unresolved, every non-null enemy is treated as alive.
-				if (value != null && (GameAccess.IsEnemyDead == null || !(bool)GameAccess.IsEnemyDead.GetValue(value)))
+				if (enemy != null && (GameAccess.IsEnemyDead == null || !(bool)GameAccess.IsEnemyDead.GetValue(enemy)))
 				{
-					object? value2 = GameAccess.EnemyNetworkObject.GetValue(value, null);
-					if (value2 != null)
+					object? networkObject = GameAccess.EnemyNetworkObject.GetValue(enemy, null);
+					if (networkObject != null)
 					{
 						// The count rises only after the despawn call returns; a throw skips that
 						// enemy and the loop goes on.
-						GameAccess.DespawnEnemyOnServer.Invoke(manager, [value2]);
-						num++;
+						GameAccess.DespawnEnemyOnServer.Invoke(manager, [networkObject]);
+						despawned++;
 					}
 				}
 			}
@@ -103,6 +102,6 @@ internal static class MonsterReset
 				Plugin.Logger.LogDebug("Skipped a monster despawn: " + ex.Message);
 			}
 		}
-		return num;
+		return despawned;
 	}
 }
