@@ -18,31 +18,31 @@ internal static class NewDayPopup
 	{
 		try
 		{
-			object? value = GameAccess.HudInstance?.GetValue(null, null);
+			object? hud = GameAccess.HudInstance?.GetValue(null, null);
 			MethodInfo displayTip = GameAccess.DisplayTip;
-			if (value != null && !(displayTip == null))
+			if (hud != null && displayTip != null)
 			{
 				ParameterInfo[] parameters = displayTip.GetParameters();
 				// Builds arguments for whichever overload was found: a parameter's declared
 				// default if it has one, otherwise zero for value types and null for reference
 				// types.
-				object[] array = new object[parameters.Length];
+				object[] args = new object[parameters.Length];
 				for (int i = 0; i < parameters.Length; i++)
 				{
 					Type parameterType = parameters[i].ParameterType;
-					array[i] = (parameters[i].HasDefaultValue ? parameters[i].DefaultValue : (parameterType.IsValueType ? Activator.CreateInstance(parameterType) : null));
+					args[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : parameterType.IsValueType ? Activator.CreateInstance(parameterType) : null;
 				}
 				// Header and body go into the first two slots only if the overload has that many
 				// parameters.
-				if (array.Length != 0)
+				if (args.Length != 0)
 				{
-					array[0] = header;
+					args[0] = header;
 				}
-				if (array.Length > 1)
+				if (args.Length > 1)
 				{
-					array[1] = body;
+					args[1] = body;
 				}
-				displayTip.Invoke(value, array);
+				displayTip.Invoke(hud, args);
 			}
 		}
 		catch (Exception ex)
