@@ -143,7 +143,7 @@ namespace EndlessDays
             if (GameAccess.NumberOfHours != null)
             {
                 int n = (int)GameAccess.NumberOfHours.GetValue(tod);
-                if (n > 0 && n <= 24) numberOfHours = n;
+                if (n > 0 && n <= HoursInADay) numberOfHours = n;
             }
             // Game seconds per hour, e.g. a total of 900 over 18 hours gives 50.
             lengthOfHours = total / numberOfHours;

@@ -48,7 +48,7 @@ namespace EndlessDays
             // missing or has another type, nothing is changed.
             PropertyInfo p = cfg.GetType().GetProperty("OrphanedEntries",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            if (!(p != null && (p.GetValue(cfg, null) as Dictionary<ConfigDefinition, string>)
+            if (!(p != null && p.GetValue(cfg, null)
                     is Dictionary<ConfigDefinition, string> orphaned)
                 || orphaned.Count == 0) return;
             // Save rewrites the file without those keys. It only happens when something was
