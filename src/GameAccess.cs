@@ -259,21 +259,21 @@ internal static class GameAccess
 
 	private static void ResolveRoundManager()
 	{
-		Type roundManagerType = AccessTools.TypeByName("RoundManager");
+		Type type = AccessTools.TypeByName("RoundManager");
 		Type enemyAIType = AccessTools.TypeByName("EnemyAI");
 		Type enemyVentType = AccessTools.TypeByName("EnemyVent");
-		if (roundManagerType == null)
+		if (type == null)
 		{
 			return;
 		}
-		RoundManagerInstance = roundManagerType.GetProperty("Instance", Any);
-		CurrentHour = Field(roundManagerType, "currentHour", typeof(int));
-		HoursBetweenSpawnWaves = Field(roundManagerType, "hourTimeBetweenEnemySpawnBatches", typeof(int));
-		EnemySpawnTimes = Field(roundManagerType, "enemySpawnTimes", typeof(List<int>));
-		CurrentEnemySpawnIndex = Field(roundManagerType, "currentEnemySpawnIndex", typeof(int));
+		RoundManagerInstance = type.GetProperty("Instance", Any);
+		CurrentHour = Field(type, "currentHour", typeof(int));
+		HoursBetweenSpawnWaves = Field(type, "hourTimeBetweenEnemySpawnBatches", typeof(int));
+		EnemySpawnTimes = Field(type, "enemySpawnTimes", typeof(List<int>));
+		CurrentEnemySpawnIndex = Field(type, "currentEnemySpawnIndex", typeof(int));
 		// The field must be typed as an array of the vent type; without that type it stays null,
 		// and so does CanShiftSpawnSchedule.
-		AllEnemyVents = enemyVentType == null ? null : Field(roundManagerType, "allEnemyVents", enemyVentType.MakeArrayType());
+		AllEnemyVents = enemyVentType == null ? null : Field(type, "allEnemyVents", enemyVentType.MakeArrayType());
 		if (enemyVentType != null)
 		{
 			VentSpawnTime = Field(enemyVentType, "spawnTime", typeof(float));
@@ -282,10 +282,10 @@ internal static class GameAccess
 			// Only the overload taking two ints is accepted.
 			SyncVentSpawnTime = enemyVentType.GetMethod("SyncVentSpawnTimeClientRpc", Any, null, [typeof(int), typeof(int)], null);
 		}
-		SpawnedEnemies = roundManagerType.GetField("SpawnedEnemies", Any);
+		SpawnedEnemies = type.GetField("SpawnedEnemies", Any);
 		// The first one-parameter DespawnEnemyOnServer in reflection order wins; the break stops
 		// later overloads from replacing it.
-		foreach (MethodInfo method in roundManagerType.GetMethods(Any))
+		foreach (MethodInfo method in type.GetMethods(Any))
 		{
 			if (method.Name == "DespawnEnemyOnServer" && method.GetParameters().Length == 1)
 			{
@@ -303,18 +303,18 @@ internal static class GameAccess
 		string[] enemyPowerFields = ["currentEnemyPower", "currentEnemyPowerNoDeaths", "currentOutsideEnemyPower", "currentOutsideEnemyPowerNoDeaths", "currentDaytimeEnemyPower", "currentDaytimeEnemyPowerNoDeaths", "currentWeedEnemyPower"];
 		foreach (string name in enemyPowerFields)
 		{
-			AddReset(roundManagerType, name, 0f);
+			AddReset(type, name, 0f);
 		}
-		AddReset(roundManagerType, "cannotSpawnMoreInsideEnemies", false);
-		AddReset(roundManagerType, "currentInsideEnemyDiversityLevel", 0);
-		AddReset(roundManagerType, "currentOutsideEnemyDiversityLevel", 0);
-		AddReset(roundManagerType, "minEnemiesToSpawn", 0);
-		AddReset(roundManagerType, "minOutsideEnemiesToSpawn", 0);
+		AddReset(type, "cannotSpawnMoreInsideEnemies", false);
+		AddReset(type, "currentInsideEnemyDiversityLevel", 0);
+		AddReset(type, "currentOutsideEnemyDiversityLevel", 0);
+		AddReset(type, "minEnemiesToSpawn", 0);
+		AddReset(type, "minOutsideEnemiesToSpawn", 0);
 		// These flags are restored to true, while the fields above go back to 0 or false.
 		string[] firstTimeFlags = ["firstTimeSpawningEnemies", "firstTimeSpawningOutsideEnemies", "firstTimeSpawningDaytimeEnemies", "firstTimeSpawningWeedEnemies"];
 		foreach (string name in firstTimeFlags)
 		{
-			AddReset(roundManagerType, name, true);
+			AddReset(type, name, true);
 		}
 	}
 
