@@ -60,9 +60,9 @@ internal static class MonsterReset
 	{
 		// Only fields that resolved with matching types are written; if none resolved, this does
 		// nothing.
-		foreach (KeyValuePair<FieldInfo, object> reset in GameAccess.SpawnBudgetResets)
+		foreach (KeyValuePair<FieldInfo, object> spawnBudgetReset in GameAccess.SpawnBudgetResets)
 		{
-			reset.Key.SetValue(manager, reset.Value);
+			spawnBudgetReset.Key.SetValue(manager, spawnBudgetReset.Value);
 		}
 	}
 
